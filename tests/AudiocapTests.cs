@@ -70,8 +70,12 @@ public class AudiocapTests
         var (code, pcm, _, _) = Run(wav, false, "--stream");
         Assert.Equal(0, code);
         Assert.InRange(pcm.Length, 15800, 16200);
+        // The tolerance covers the resampler's delay of about one sample on the sine.
         for (int k = 7000; k < 9000; k++)
-            Assert.InRange(pcm[k], (Left(k / 16000.0) + 0.1f) / 2 * 32767 - 200, (Left(k / 16000.0) + 0.1f) / 2 * 32767 + 200);
+        {
+            float expected = (Left(k / 16000.0) + 0.1f) / 2 * 32767;
+            Assert.InRange(pcm[k], expected - 200, expected + 200);
+        }
     }
 
     [Fact]
