@@ -45,7 +45,7 @@ class Program
         var inFormat = capture.WaveFormat;
         Console.Error.WriteLine(
             $"audiocap: loopback {inFormat.SampleRate}Hz {inFormat.Channels}ch {inFormat.BitsPerSample}bit " +
-            $"({inFormat.Encoding}) -> {16000}Hz mono Int16");
+            $"({inFormat.Encoding}) -> 16000Hz mono Int16");
 
         // ReadFully = false lets Read return 0 when empty, so the main loop sleeps instead of
         // emitting silence. Overflow discards new data rather than throwing, capping lag at 10
